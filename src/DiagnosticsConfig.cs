@@ -17,5 +17,12 @@ namespace com.normenex.ehri.nmhost
 
         [DefaultValue("02:00:00"), JsonProperty(DefaultValueHandling = DefaultValueHandling.Populate)]
         public TimeSpan DebugGracePeriod { get; set; } = TimeSpan.FromHours(2);
+
+        // Debug holds only while the config file was written less than DebugGracePeriod ago
+        internal void ApplyDebugGracePeriod(DateTime configWritten)
+        {
+            if (Level == Log.Level.Debug && DateTime.Now - configWritten >= DebugGracePeriod)
+                Level = Log.Level.Error;
+        }
     }
 }
