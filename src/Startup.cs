@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.SignalR;
@@ -32,8 +34,13 @@ namespace com.normenex.ehri.nmhost
         public void Configure(IApplicationBuilder app, IWebHostEnvironment env)
         {
             app.UseHttpsRedirection();
+            // only the extension that started the host may reach the hub: the browser passes its origin first
+            var extensionOrigins = Environment.GetCommandLineArgs().Skip(1).Take(1).Select(origin => origin.TrimEnd('/')).ToArray();
             app.UseCors(builder =>
-                builder.AllowAnyOrigin().AllowAnyOrigin().AllowAnyHeader().AllowAnyMethod());
+                builder.WithOrigins(extensionOrigins).AllowAnyHeader().AllowAnyMethod());
+            var webSocketOptions = new WebSocketOptions();
+            foreach (var origin in extensionOrigins) webSocketOptions.AllowedOrigins.Add(origin);
+            app.UseWebSockets(webSocketOptions);
             app.UseRouting();
             app.UseEndpoints(endpoints =>
             {

@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net.Http;
+using System.Net.WebSockets;
 using System.Threading.Tasks;
 using com.normenex.ehri.nmhost;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -15,7 +17,7 @@ namespace ehri.nmhost.tests
         [Fact]
         public async Task RelaysMessagesBetweenExtensionAndPage()
         {
-            var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "ehri.nmhost.dll"))
+            var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "ehri.nmhost.dll") + " chrome-extension://standin/")
             {
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
@@ -29,7 +31,7 @@ namespace ehri.nmhost.tests
             Assert.True(NmHostConfig.DefaultPortRange.Contains(hubUrl.Port));
 
             await using var page = new HubConnectionBuilder()
-                .WithUrl(hubUrl + "ChromiumHub")
+                .WithUrl(hubUrl + "ChromiumHub", options => options.Headers["Origin"] = "chrome-extension://standin")
                 .AddNewtonsoftJsonProtocol()
                 .Build();
             var received = new TaskCompletionSource<JToken>();
@@ -41,6 +43,16 @@ namespace ehri.nmhost.tests
 
             await page.InvokeAsync("Send", new JObject { ["from"] = "page" });
             Assert.Equal("{\"from\":\"page\"}", await extension.Read().WaitAsync(TimeSpan.FromSeconds(10)));
+
+            // any other web page is refused, both on negotiate and on a direct WebSocket
+            var preflight = new HttpRequestMessage(HttpMethod.Options, hubUrl + "ChromiumHub/negotiate");
+            preflight.Headers.Add("Origin", "https://page.example");
+            preflight.Headers.Add("Access-Control-Request-Method", "POST");
+            Assert.False((await new HttpClient().SendAsync(preflight)).Headers.Contains("Access-Control-Allow-Origin"));
+            using var webSocket = new ClientWebSocket();
+            webSocket.Options.SetRequestHeader("Origin", "https://page.example");
+            await Assert.ThrowsAsync<WebSocketException>(() =>
+                webSocket.ConnectAsync(new Uri($"ws://127.0.0.1:{hubUrl.Port}/ChromiumHub"), default));
 
             host.StandardInput.Close();
             Assert.True(host.WaitForExit(30000));
