@@ -34,7 +34,7 @@ namespace com.normenex.ehri.nmhost
 
             var fileTarget = new FileTarget
             {
-                FileName = _logFileName ?? "",
+                FileName = _logFileName,
                 Layout = new SimpleLayout("${message}"),
                 ArchiveFileName = _logFileName + ".{###}.log",
                 ArchiveNumbering = ArchiveNumberingMode.DateAndSequence,
